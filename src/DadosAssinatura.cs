@@ -16,6 +16,10 @@ namespace BridaVik
         /// String padrão de formatação de documento.
         /// </summary>
         public const string CANONICALIZATION_PADRAO = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
+        /// <summary>
+        /// Tipo do provedor CryptoAPI para RSA com AES (PROV_RSA_AES).
+        /// </summary>
+        public const int PROV_RSA_AES = 24;
 
         public static string Digest { get; set; }
         public static string Signature { get; set; }
