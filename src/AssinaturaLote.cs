@@ -129,11 +129,11 @@ namespace BridaVik
                 if (elemento != null)
                 {
                     // GetElementsByTagName matches the qualified name, so prefixed tags must be
-                    // passed with their prefix; the item search runs on elemento, not on aTagLote,
-                    // so it finds items anywhere in the principal element.
+                    // passed with their prefix; the items are searched in each batch element, so
+                    // every item is signed once.
                     foreach (XmlElement aTagLote in elemento.GetElementsByTagName(asTagLote))
                     {
-                        foreach (XmlElement atrItems in elemento.GetElementsByTagName(asTagItems))
+                        foreach (XmlElement atrItems in aTagLote.GetElementsByTagName(asTagItems))
                         {
                             // Items without the ID tag are left unsigned.
                             if (atrItems.GetElementsByTagName(asTagIDItem) != null &&
