@@ -102,7 +102,7 @@ namespace BridaVik
             }
             catch (Exception ex)
             {
-                return ex.Source + ex.Message;
+                return "-1 " + ex.Source + ex.Message;
             }
         }
 

@@ -244,10 +244,9 @@ namespace BridaVik
             {
                 X509Cert = this.CarregaCertificadoAmigavel(asNomeAmigavel);
 
-                // CompareTo below 1 means NotAfter is at or before the current time; this message
-                // has no "-1 " prefix, so callers can't detect it by that prefix.
+                // CompareTo below 1 means NotAfter is at or before the current time.
                 if (X509Cert != null && X509Cert.NotAfter.CompareTo(DateTime.Now) < 1)
-                    return "Certificado digital expirado.";
+                    return "-1 Certificado digital expirado.";
 
                 if (X509Cert != null)
                 {
@@ -362,12 +361,12 @@ namespace BridaVik
             catch (System.Security.Cryptography.CryptographicException ex)
             {
                 // Cryptographic errors are formatted by TrataCriptoException, while other
-                // exceptions return Source followed by Message without the "-1 " prefix.
+                // exceptions return "-1 " followed by Source and Message.
                 lsRetorno = this.TrataCriptoException(ex);
             }
             catch (Exception ex)
             {
-                lsRetorno = ex.Source + ex.Message;
+                lsRetorno = "-1 " + ex.Source + ex.Message;
             }
 
             return lsRetorno;

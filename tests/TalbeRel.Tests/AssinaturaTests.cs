@@ -33,6 +33,8 @@ namespace TalbeRel.Tests
 
             Assert.StartsWith("-1 ", Exports.AssinarXml(Ambiente.Pfx, "errada", "evtTeste", Evento,
                 SignedXml.XmlDsigSHA256Url, SignedXml.XmlDsigRSASHA256Url, SignedXml.XmlDsigC14NTransformUrl));
+            Assert.StartsWith("-1 ", Exports.AssinarXml(Ambiente.Pfx, Ambiente.Senha, "semTag", Evento,
+                SignedXml.XmlDsigSHA256Url, SignedXml.XmlDsigRSASHA256Url, SignedXml.XmlDsigC14NTransformUrl));
         }
 
         [Fact]
@@ -101,7 +103,9 @@ namespace TalbeRel.Tests
             Assert.Equal("ds:Signature", assinatura.Name);
             Assert.Contains("URI=\"#Body-1\"", assinatura.OuterXml);
 
-            Assert.Equal("Certificado digital expirado.", Exports.AssinarXmlSoapOasis(Ambiente.NomeExpirado, "", "", "", envelope));
+
+            Assert.Equal("-1 Certificado digital expirado.", Exports.AssinarXmlSoapOasis(Ambiente.NomeExpirado, "", "", "", envelope));
+            Assert.StartsWith("-1 ", Exports.AssinarXmlSoapOasis(Ambiente.NomeA3, "", "", "", envelope.Replace("<SOAP-ENV:Header/>", "")));
         }
     }
 }
