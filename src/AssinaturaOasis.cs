@@ -182,7 +182,6 @@ namespace BridaVik
             // The cast needs a CSP-based RSA key; any other key type throws InvalidCastException,
             // which reaches the general catch in AssinarXml.
             RSACryptoServiceProvider _key = (RSACryptoServiceProvider)aCertificado.PrivateKey;
-            _key.PersistKeyInCsp = false;
 
             aSignedXml.SigningKey = _key;
             aSignedXml.KeyInfo = GetKeyInfo(asIdTag);
