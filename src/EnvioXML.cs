@@ -366,7 +366,6 @@ namespace BridaVik
                 requisicao.MaximumResponseHeadersLength = 4;
                 requisicao.Timeout = 60000;
                 requisicao.ClientCertificates.Add(aCertificado);
-                requisicao.ContentLength = mensagem.Length;
                 if (aiTipoRequisicao == REQUISICAO_CONSULTA_LOTE)
                     requisicao.Method = "GET";
                 else
@@ -385,6 +384,7 @@ namespace BridaVik
 
                 if (aiTipoRequisicao != REQUISICAO_CONSULTA_LOTE)
                 {
+                    requisicao.ContentLength = mensagem.Length;
                     Stream requisicaoStream = requisicao.GetRequestStream();
                     requisicaoStream.Write(mensagem, 0, mensagem.Length);
                     requisicaoStream.Close();

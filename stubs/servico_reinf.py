@@ -99,6 +99,7 @@ class Servico(BaseHTTPRequestHandler):
                                "</faultstring></soap:Fault>" % escape(action))
 
     def do_GET(self):
+        self.rfile.read(int(self.headers.get("Content-Length") or 0))
         if not self.autorizado():
             return
         protocolo = urlsplit(self.path).path.rstrip("/").rsplit("/", 1)[-1]

@@ -41,6 +41,7 @@ namespace TalbeRel.Tests
         {
             string protocolo = Protocolo(Exports.EnviaXMLEFDRest(Ambiente.Pfx, Ambiente.Senha, LoteRest, servico.Url));
             Assert.Equal(protocolo, Protocolo(Exports.ConsultaLoteRest(Ambiente.Pfx, Ambiente.Senha, servico.Url + "/" + protocolo, "")));
+            Assert.Equal(protocolo, Protocolo(Exports.ConsultaLoteRest(Ambiente.Pfx, Ambiente.Senha, servico.Url + "/" + protocolo, Consulta(protocolo))));
 
             protocolo = Protocolo(Exports.EnviaXMLEFDA3Rest(Ambiente.NomeA3, LoteRest, servico.Url));
             Assert.Equal(protocolo, Protocolo(Exports.ConsultaLoteA3Rest(Ambiente.NomeA3, servico.Url + "/" + protocolo, "")));
