@@ -203,8 +203,9 @@ namespace BridaVik
         }
 
         /// <summary>
-        /// The certificate's private key is copied into a fresh, non-persisted CSP container with a
-        /// random GUID name and cleared in finally. The method returns the result of verifying with
+        /// An exportable private key is copied into a fresh, non-persisted CSP container with a
+        /// random GUID name and cleared in finally; any other key (a smart card or token) signs
+        /// in place. The method returns the result of verifying with
         /// the certificate, which the callers in this file do not use.
         /// </summary>
         public bool Assina(SignedXml signedXml, X509Certificate2 X509Cert, XmlAttributeCollection colecaoAtributos)
@@ -214,17 +215,21 @@ namespace BridaVik
 
             try
             {
-                rsaChave = new RSACryptoServiceProvider(new CspParameters(DadosAssinatura.PROV_RSA_AES)
-                { 
-                    KeyContainerName = Guid.NewGuid().ToString()
-                });
+                // ToXmlString(true) needs an exportable private key.
+                if (((ICspAsymmetricAlgorithm)X509Cert.PrivateKey).CspKeyContainerInfo.Exportable)
+                {
+                    rsaChave = new RSACryptoServiceProvider(new CspParameters(DadosAssinatura.PROV_RSA_AES)
+                    { 
+                        KeyContainerName = Guid.NewGuid().ToString()
+                    });
 
-                // ToXmlString(true) needs an exportable private key; otherwise a
-                // CryptographicException propagates to the caller's catch.
-                rsaChave.FromXmlString(X509Cert.PrivateKey.ToXmlString(true));
-                rsaChave.PersistKeyInCsp = false;
+                    rsaChave.FromXmlString(X509Cert.PrivateKey.ToXmlString(true));
+                    rsaChave.PersistKeyInCsp = false;
 
-                signedXml.SigningKey = rsaChave;
+                    signedXml.SigningKey = rsaChave;
+                }
+                else
+                    signedXml.SigningKey = X509Cert.PrivateKey;
 
 
                 signedXml.SignedInfo.CanonicalizationMethod = DadosAssinatura.Canonicalization;
