@@ -82,8 +82,11 @@ class Servico(BaseHTTPRequestHandler):
                        [("Proxy-Authenticate", 'Basic realm="proxy"')])
         return False
 
+    def ler_corpo(self):
+        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+
     def do_POST(self):
-        corpo = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        corpo = self.ler_corpo()
         if not self.autorizado():
             return
         action = self.headers.get("SOAPAction")
@@ -99,7 +102,7 @@ class Servico(BaseHTTPRequestHandler):
                                "</faultstring></soap:Fault>" % escape(action))
 
     def do_GET(self):
-        self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        self.ler_corpo()
         if not self.autorizado():
             return
         protocolo = urlsplit(self.path).path.rstrip("/").rsplit("/", 1)[-1]

@@ -103,7 +103,6 @@ namespace TalbeRel.Tests
             Assert.Equal("ds:Signature", assinatura.Name);
             Assert.Contains("URI=\"#Body-1\"", assinatura.OuterXml);
 
-
             Assert.Equal("-1 Certificado digital expirado.", Exports.AssinarXmlSoapOasis(Ambiente.NomeExpirado, "", "", "", envelope));
             Assert.StartsWith("-1 ", Exports.AssinarXmlSoapOasis(Ambiente.NomeA3, "", "", "", envelope.Replace("<SOAP-ENV:Header/>", "")));
         }
