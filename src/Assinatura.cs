@@ -279,7 +279,7 @@ namespace BridaVik
         {
             string msg = "";
 
-            int nativeErrorCode = int.Parse((System.Runtime.InteropServices.Marshal.GetHRForException(exCrypto) & 0xFFFF).ToString());
+            int nativeErrorCode = System.Runtime.InteropServices.Marshal.GetHRForException(exCrypto) & 0xFFFF;
 
             switch (nativeErrorCode)
             {

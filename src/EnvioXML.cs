@@ -322,7 +322,7 @@ namespace BridaVik
 
                 Stream respostaStream = retornoResposta.GetResponseStream();
                 StreamReader reader = new StreamReader(respostaStream);
-                resultado = reader.ReadToEnd().ToString();
+                resultado = reader.ReadToEnd();
 
                 retornoResposta.Close();
                 reader.Close();
@@ -394,7 +394,7 @@ namespace BridaVik
 
                 Stream respostaStream = retornoResposta.GetResponseStream();
                 StreamReader reader = new StreamReader(respostaStream);
-                resultado = reader.ReadToEnd().ToString();
+                resultado = reader.ReadToEnd();
 
                 retornoResposta.Close();
                 reader.Close();
