@@ -236,7 +236,6 @@ namespace BridaVik
             // The certificate is loaded by friendly name; it is reset in finally after signing,
             // including on failure.
             X509Certificate2 X509Cert = null;
-            RSACryptoServiceProvider rsaChave = null;
             string lsRetorno = "";
 
             try
@@ -262,9 +261,6 @@ namespace BridaVik
             }
             finally
             {
-                if (rsaChave != null)
-                    rsaChave.Clear();
-
                 if (X509Cert != null)
                     X509Cert.Reset();
             }

@@ -352,11 +352,9 @@ namespace BridaVik
         {
             string resultado = "-1";
 
-            string xmlEnvelopado = asConteudo;
-
             try
             {
-                byte[] mensagem = System.Text.Encoding.UTF8.GetBytes(xmlEnvelopado);
+                byte[] mensagem = System.Text.Encoding.UTF8.GetBytes(asConteudo);
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 ServicePointManager.Expect100Continue = false;
