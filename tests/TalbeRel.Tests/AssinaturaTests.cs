@@ -13,12 +13,17 @@ namespace TalbeRel.Tests
             + "<evento id=\"e1\"><evtTeste Id=\"ID1\"><valor>1</valor></evtTeste></evento>"
             + "<evento id=\"e2\"><evtTeste Id=\"ID2\"><valor>2</valor></evtTeste></evento></loteEventos></Reinf>";
 
-        static void ConfereEvento(string assinado, string signature)
+        static void ConfereSignedInfo(XmlElement assinatura, string signature, string uri)
         {
             SignedInfo info = new SignedInfo();
-            info.LoadXml((XmlElement)Ambiente.Assinaturas(Ambiente.Carrega(assinado).DocumentElement)[0].FirstChild);
+            info.LoadXml((XmlElement)assinatura.FirstChild);
             Assert.Equal(signature, info.SignatureMethod);
-            Assert.Equal("#ID1", ((Reference)info.References[0]).Uri);
+            Assert.Equal(uri, ((Reference)info.References[0]).Uri);
+        }
+
+        static void ConfereEvento(string assinado, string signature)
+        {
+            ConfereSignedInfo(Ambiente.Assinaturas(Ambiente.Carrega(assinado).DocumentElement)[0], signature, "#ID1");
         }
 
         [Fact]
@@ -52,11 +57,7 @@ namespace TalbeRel.Tests
             XmlDocument doc = Ambiente.Carrega(assinado);
             foreach (XmlElement evento in doc.GetElementsByTagName("evento"))
                 Assert.Single(Ambiente.Assinaturas(evento));
-            XmlElement lote = Assert.Single(Ambiente.Assinaturas(doc.DocumentElement));
-            SignedInfo info = new SignedInfo();
-            info.LoadXml((XmlElement)lote.FirstChild);
-            Assert.Equal(signature, info.SignatureMethod);
-            Assert.Equal("#lote1", ((Reference)info.References[0]).Uri);
+            ConfereSignedInfo(Assert.Single(Ambiente.Assinaturas(doc.DocumentElement)), signature, "#lote1");
         }
 
         [Fact]
